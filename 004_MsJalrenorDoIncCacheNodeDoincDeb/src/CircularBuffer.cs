@@ -1,0 +1,109 @@
+namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
+{
+    using System;
+
+    [Serializable]
+    public class CircularBuffer<T>
+    {
+        /// <summary>
+        /// Slots in write order modulo capacity; unwritten slots stay default(T).
+        /// </summary>
+        public T[] array;
+        /// <summary>
+        /// Index of the most recent write; starts at capacity - 1 so the first Add lands in slot 0.
+        /// </summary>
+        public int currentElement;
+
+        public int Capacity
+        {
+            get
+            {
+                if (this.array != null)
+                {
+                    return this.array.Length;
+                }
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// Returns a copy ordered oldest to newest. Example: capacity 4, currentElement 1 gives
+        /// slots 2,3,0,1.
+        /// </summary>
+        public T[] GetArray()
+        {
+            // Slot after the newest, which is the oldest once the buffer has wrapped.
+            var defined2 = (this.currentElement + 1) % this.array.Length;
+
+            var defined4 = this.array.Length - defined2;
+
+            var localArray = new T[this.array.Length];
+            Array.Copy(this.array, defined2, localArray, 0, defined4);
+            // When the newest is the last slot, the first copy already took the whole array.
+            if (defined2 != 0)
+            {
+                Array.Copy(this.array, 0, localArray, defined4, defined2);
+            }
+            return localArray;
+        }
+
+        /// <summary>
+        /// Grows a copy of existingBuffer when the new capacity is larger; otherwise starts empty
+        /// and keeps nothing from existingBuffer.
+        /// </summary>
+        public CircularBuffer(CircularBuffer<T> existingBuffer, int capacity)
+        {
+            if ((existingBuffer != null) && (existingBuffer.Capacity < capacity))
+            {
+                // need to bigger capacity
+                this.array = new T[capacity];
+                // Slots are copied to the same indexes, so entries after the old end stay default
+                // until writes reach them.
+                this.currentElement = existingBuffer.currentElement;
+                existingBuffer.array.CopyTo(this.array, 0);
+            }
+            else
+            {
+                this.array = new T[capacity];
+                this.currentElement = capacity - 1;
+            }
+        }
+
+        public CircularBuffer(int length)
+        {
+            if (length <= 0)
+            {
+                throw new ArgumentOutOfRangeException(nameof(length), "The length of the CicularBuffer must be greater than 0");
+            }
+
+            this.array = new T[length];
+            this.currentElement = length - 1;
+        }
+
+        /// <summary>
+        /// Locks on the buffer itself, so readers that do not take the same lock can see a
+        /// half-finished write.
+        /// </summary>
+        public virtual void Add(T item)
+        {
+            lock (this)
+            {
+                this.currentElement = (this.currentElement + 1) % this.array.Length;
+                this.array[this.currentElement] = item;
+            }
+        }
+
+        /// <summary>
+        /// Copies the slots without the lock, so a concurrent Add may or may not show in the copy.
+        /// </summary>
+        public CircularBuffer<T> Clone()
+        {
+            var clonedBuffer = new CircularBuffer<T>(this.array.Length);
+
+            clonedBuffer.currentElement = this.currentElement;
+            Array.Copy(this.array, clonedBuffer.array, this.array.Length);
+
+            return clonedBuffer;
+        }
+    }
+}

@@ -1,0 +1,82 @@
+namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
+{
+    using System;
+    using System.Linq;
+
+    /// <summary>
+    /// Journal of text lines, each stamped with Pacific time when added.
+    /// </summary>
+    [Serializable]
+    public class CircularJournal : CircularBuffer<string>
+    {
+        /// <summary>
+        /// Kept so Clone2 can build a journal of the same size.
+        /// </summary>
+        private int length;
+
+        public CircularJournal(int length)
+            : base(length)
+        {
+            this.length = length;
+        }
+
+        /// <summary>
+        /// Reads newest first; null slots are dropped, so an empty journal gives an empty array.
+        /// </summary>
+        public string[] Data
+        {
+            get
+            {
+                return this.ToArrayDecending();
+            }
+            // Setting appends to existing entries rather than replacing them, and blank entries
+            // are skipped.
+            set
+            {
+                if (value != null)
+                {
+                    // Need to insert oldest entries first so they are returned in the correct order
+                    for (int i = value.Length - 1; i >= 0; i--)
+                    {
+                        if (!string.IsNullOrWhiteSpace(value[i]))
+                        {
+                            Add(value[i]);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Each entry, including those from the Data setter, gets a fresh timestamp, so older
+        /// stamps are not kept.
+        /// </summary>
+        public override void Add(string message)
+        {
+            base.Add($"{DoincDateTime.PstNow} : {message}");
+        }
+
+        public string[] ToArrayDecending()
+        {
+            return this.GetArray().Where(x => x != null).Reverse().ToArray();
+        }
+
+        public string[] ToArrayAscending()
+        {
+            return this.GetArray().Where(x => x != null).ToArray();
+        }
+
+        /// <summary>
+        /// Unlike the base Clone, this returns a CircularJournal so Add keeps adding timestamps.
+        /// </summary>
+        public CircularJournal Clone2()
+        {
+            var clonedBuffer = new CircularJournal(this.length);
+
+            clonedBuffer.currentElement = this.currentElement;
+            Array.Copy(this.array, clonedBuffer.array, this.length);
+
+            return clonedBuffer;
+        }
+    }
+}
