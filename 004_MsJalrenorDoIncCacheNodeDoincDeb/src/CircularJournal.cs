@@ -3,6 +3,8 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
     using System;
     using System.Linq;
 
+    using Newtonsoft.Json;
+
     /// <summary>
     /// Journal of text lines, each stamped with Pacific time when added.
     /// </summary>
@@ -22,7 +24,10 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
 
         /// <summary>
         /// Reads newest first; null slots are dropped, so an empty journal gives an empty array.
+        /// In JSON it comes before the array, so that a journal read back takes the array as
+        /// written rather than the entries this setter adds again.
         /// </summary>
+        [JsonProperty(Order = -2)]
         public string[] Data
         {
             get

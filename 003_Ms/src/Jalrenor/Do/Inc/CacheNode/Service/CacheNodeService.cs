@@ -8,11 +8,14 @@ using System.Web.Routing;
 using System.Collections.Generic;
 using DoincLog = Ms.Jalrenor.Do.Inc.CacheNode.Common.Log;
 using NewtonsoftJson = Newtonsoft.Json;
+using CircularJournal = Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.CircularJournal;
+using FileLogger = Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.FileLogger;
 
 using Ms.Jalrenor.Do.Inc.CacheNode.Common;
 using Ms.Jalrenor.Do.Inc.CacheNode.Common.Interfaces;
 using Ms.Jalrenor.Do.Inc.CacheNode.Common.Types;
 using Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule;
+using Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1;
 using Ms.Jalrenor.Do.Inc.CacheNode.Service.Handlers;
 using Ms.Jalrenor.Do.Inc.CacheNode.Core;
 using Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule;
@@ -101,6 +104,11 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 			DeleteOldLogFilesSemaphore = new SemaphoreSlim(1);
 			// Runs every 5 seconds, starting 5 seconds after Init.
 			DeleteOldLogFilesTimer = new Timer(DeleteOldFiles, null, 5000, 5000);
+
+			ReadDoincValidationModuleSummarySemaphore = new SemaphoreSlim(1);
+			ReadDoincValidationModuleSummaryTimer = new Timer(ReadDoincValidationModuleSummary, null, 5000, 5000);
+			ReadDoincDebugModuleSummarySemaphore = new SemaphoreSlim(1);
+			ReadDoincDebugModuleSummaryTimer = new Timer(ReadDoincDebugModuleSummary, null, 5000, 5000);
 
 			Log(String.Format("Started initializing service: {0}", GetType().FullName));
 
@@ -238,7 +246,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 		private ICacheNodeCore GetCacheNodeCore(Dictionary<string, string> values)
 		{
 			Log(String.Format("GetCacheNodeCore(): Creating new core"));
-			string requestedCacheNodeVersionString = DataCoercion.ParseValue<string>(values, "CacheNode_Core_Version", "v1");
+			string requestedCacheNodeVersionString = DataCoercion2.ParseValue<string>(values, "CacheNode_Core_Version", "v1");
 			Log(String.Format("GetCacheNodeCore(): Requested core version string: {0}", requestedCacheNodeVersionString));
 
 			Type type = CacheNodeCoreFactory.Instance.GetTypeForVersion(requestedCacheNodeVersionString);
@@ -380,13 +388,20 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 
 								var bytes = File.ReadAllBytes(file.FullName);
 
-								MemoryStream memoryStream = new MemoryStream(bytes);
-								System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf =
-								  new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+								// The debug module writes its summary as JSON, the validation module
+								// with BinaryFormatter.
+								if (searchPattern.StartsWith("Module.DoincDebugModule."))
+								{
+									DoincDebugModuleSummary = NewtonsoftJson.JsonConvert.DeserializeObject<DoincDebugModuleSummary>(System.Text.Encoding.UTF8.GetString(bytes), jsonSettings);
+								}
+								else
+								{
+									MemoryStream memoryStream = new MemoryStream(bytes);
+									System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf =
+									  new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
 
-								// Every caller's result is assigned to
-								// DoincValidationModuleSummary, whatever the searchPattern.
-								DoincValidationModuleSummary = bf.Deserialize(memoryStream) as DoincValidationModuleSummary;
+									DoincValidationModuleSummary = bf.Deserialize(memoryStream) as DoincValidationModuleSummary;
+								}
 							}
 							else
 							{

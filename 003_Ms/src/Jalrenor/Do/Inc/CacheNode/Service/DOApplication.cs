@@ -5,20 +5,13 @@ using System.Web.SessionState;
 namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 {
 	/// <summary>
-	/// Base application class; it forwards the ASP.NET Application_Start event to a virtual
-	/// overload, so derived classes can override it without the event signature.
+	/// Base application class; ASP.NET calls the parameterless Application_Start by name, and
+	/// derived classes override it. A second Application_Start beside it would make Mono's host
+	/// fire neither.
 	/// </summary>
 	public class DOApplication : System.Web.HttpApplication
 	{
 		#region [ RICs - Routine Interaction Contexts]
-
-		/// <summary>
-		/// ASP.NET calls this by name; it routes to the parameterless virtual version.
-		/// </summary>
-		protected void Application_Start(Object sender, EventArgs e)
-		{
-			Application_Start();
-		}
 
 		/// <summary>
 		/// AppInit:  Instance Init Method for Startup Event

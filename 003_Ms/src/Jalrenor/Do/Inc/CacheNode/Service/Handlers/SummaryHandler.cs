@@ -44,7 +44,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service.Handlers
 				summary.ExceptionRatePerMinute = CacheNode.Common.BaseService.ExceptionRatePerMinute;
 				
 				// CurrentTime uses the same PST clock that StreamLogs uses to judge staleness.
-				summary.CurrentTime = CacheNode.Common.Types.DODateTime.PstNow;
+				summary.CurrentTime = DoincValidationModule.v1.DoincDateTimeRefresher.PstNow;
 
 				context.Response.ContentType = "text/json";
 				context.Response.Write(JsonConvert.SerializeObject(summary));

@@ -1,0 +1,47 @@
+using System.IO;
+using System.Linq;
+using Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule;
+using Xunit;
+
+namespace CacheNode.Tests
+{
+	public class DebugModuleTests
+	{
+		[Fact]
+		public void CircularBufferAndJournalKeepTheNewestInOrder()
+		{
+			var buffer = new CircularBuffer<int>(3);
+			foreach (var value in new[] { 1, 2, 3, 4 })
+			{
+				buffer.Add(value);
+			}
+			Assert.Equal(new[] { 2, 3, 4 }, buffer.GetArray());
+
+			var clone = buffer.Clone();
+			clone.Add(5);
+			Assert.Equal(new[] { 3, 4, 5 }, clone.GetArray());
+			Assert.Equal(new[] { 2, 3, 4 }, buffer.GetArray());
+
+			var journal = new CircularJournal(2);
+			journal.Add("a");
+			journal.Add("b");
+			journal.Add("c");
+			var copy = journal.Clone2();
+			copy.Add("d");
+			Assert.Equal(new[] { "c", "b" }, journal.ToArrayDecending().Select(e => e.Substring(e.IndexOf(" : ") + 3)));
+			Assert.Equal(new[] { "c", "d" }, copy.ToArrayAscending().Select(e => e.Substring(e.IndexOf(" : ") + 3)));
+		}
+
+		[Fact]
+		public void ContentLengthFilterCountsTheBodyItPassesOn()
+		{
+			var response = new MemoryStream();
+			var filter = new ContentLengthFilter(response);
+			filter.Write(new byte[10], 2, 5);
+			filter.Write(new byte[3], 0, 3);
+
+			Assert.Equal(8, filter.BytesWritten);
+			Assert.Equal(8, response.Length);
+		}
+	}
+}
