@@ -42,6 +42,8 @@ site() { # name, web root, listen port, fastcgi port
 [ -e "$run/geo-keyvalue.json" ] || cp "$root/stubs/GeoKeyValueService/geo-keyvalue.json" "$run/"
 mono "$root/stubs/GeoKeyValueService/bin/Debug/net48/GeoKeyValueService.exe" "$run/geo-keyvalue.json" > "$run/geo-keyvalue.out" 2>&1 &
 pids+=($!)
+# The service refreshes its settings as soon as it starts, so the geo service answers first.
+for _ in $(seq 50); do (exec 3<> /dev/tcp/127.0.0.1/10080) 2> /dev/null && break; sleep 0.2; done
 
 site validation "$root/005_MsJalrenorDoIncCacheNodeDoincVal" "$validation_port" "$fastcgi_port"
 site debug "$root/004_MsJalrenorDoIncCacheNodeDoincDeb" "$debug_port" $((fastcgi_port + 1))
