@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the cache node on this machine: each module site and the service site under
 # fastcgi-mono-server4, one nginx in front of them and of a static origin, and the geo and
-# key-value stand-in. Build first (dotnet build CacheNode.sln). Ctrl-C stops everything it started.
+# key-value stand-in. Build first (dotnet build CacheNode.slnx). Ctrl-C stops everything it started.
 set -eu
 root=$(cd "$(dirname "$0")" && pwd)
 run=${RUN_FOLDER:-$root/run}

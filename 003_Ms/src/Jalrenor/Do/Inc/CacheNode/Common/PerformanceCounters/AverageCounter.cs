@@ -11,7 +11,6 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Common.PerformanceCounters
 	{
 		private CircularBuffer<float?> Samples { get; set; }
 
-		public float LastValue { get; private set; }
 		public float Average { get; private set; }
 
 		public AverageCounter(LogDelegates.Log log, string categoryName, string counterName, string instanceName, int numberOfWindowDataPoints)
@@ -27,8 +26,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Common.PerformanceCounters
 
 		protected override void Collect(PerformanceCounter counter)
 		{
-			LastValue = counter.NextValue();
-			Samples.Add(LastValue);
+			Samples.Add(counter.NextValue());
 			Average = Samples.GetArray().Where(x => x.HasValue).Average(x => x.Value);
 		}
 	}
