@@ -37,19 +37,11 @@ namespace CacheNode.Tests
 			Assert.Throws<KeyNotFoundException>(() => GeoEnvironmentMapping.GetGeoUrl(EnvironmentType.NONE));
 		}
 
-		[Theory]
-		[InlineData("catalog-1_file.bin", true)]
-		[InlineData("a/b", false)]
-		[InlineData("a\\b", false)]
-		[InlineData("a#b", false)]
-		[InlineData("a?b", false)]
-		[InlineData("a%b", false)]
-		[InlineData("a+b", false)]
-		[InlineData("a\tb", false)]
-		[InlineData("a\u007Fb", false)]
-		public void AzureRowKeyValidatorRejectsTheDisallowedCharacters(string key, bool valid)
+		[Fact]
+		public void AzureRowKeyValidatorRejectsTheDisallowedCharacters()
 		{
-			Assert.Equal(valid, AzureRowKeyValidator.IsValid(key));
+			Assert.True(AzureRowKeyValidator.IsValid("catalog-1_file.bin"));
+			Assert.All(new[] { "a/b", "a\\b", "a#b", "a?b", "a%b", "a+b", "a\tb", "a\u007Fb" }, key => Assert.False(AzureRowKeyValidator.IsValid(key)));
 		}
 
 		[Fact]

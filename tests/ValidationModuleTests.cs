@@ -114,13 +114,13 @@ namespace CacheNode.Tests
 			var restored = new CircularJournal(3) { Data = new[] { "z", " ", "y" } };
 			Assert.Equal(new[] { "z", "y" }, Array.ConvertAll(restored.Data, Message));
 
-			var grown = new CircularBuffer<int>(journalOf(1, 2), 4);
+			var grown = new CircularBuffer<int>(BufferOf(1, 2), 4);
 			grown.Add(3);
 			Assert.Equal(new[] { 0, 1, 2, 3 }, grown.GetArray());
 			Assert.Throws<ArgumentOutOfRangeException>(() => new CircularBuffer<int>(0));
 		}
 
-		private static CircularBuffer<int> journalOf(params int[] values)
+		private static CircularBuffer<int> BufferOf(params int[] values)
 		{
 			var buffer = new CircularBuffer<int>(values.Length);
 			foreach (var value in values)
