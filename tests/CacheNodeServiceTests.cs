@@ -1,8 +1,10 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using Ms.Jalrenor.Do.Inc.CacheNode.Common;
@@ -11,6 +13,8 @@ using Ms.Jalrenor.Do.Inc.CacheNode.Common.PerformanceCounters;
 using Ms.Jalrenor.Do.Inc.CacheNode.Core;
 using Ms.Jalrenor.Do.Inc.CacheNode.Core.v1;
 using Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule;
+using Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule;
+using Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent;
 using Ms.Jalrenor.Do.Inc.CacheNode.Service;
 using Newtonsoft.Json;
 using Xunit;
@@ -52,11 +56,41 @@ namespace CacheNode.Tests
 
 			service.ReadDoincDebugModuleSummary(null);
 
+			Assert.NotNull(service.GetSummary().DoincValidationModuleSummary);
 			var read = service.GetSummary().DoincDebugModuleSummary;
 			Assert.Equal(7, read.NumberOfRequests);
 			Assert.Equal(2, read.NumberOfRequests_Not_Gets);
 			Assert.Equal(written.Exceptions.Data, read.Exceptions.Data);
 			Assert.Equal("/range.bin", read.History_Zero_ContentLength_Missing_ContentRange.GetArray().Last().Url);
+		}
+
+		[Fact]
+		public void AValidationSummaryIsReadWithTheModulesOwnTypesOnly()
+		{
+			var written = new DoincValidationModuleSummary { NumberOfCachedItems = 3, HotContentSummary = new HotContentSummary() };
+			written.MessagesJournal.Add("hello");
+			WriteValidationSummary(written);
+
+			service.ReadDoincValidationModuleSummary(null);
+
+			var read = service.GetSummary().DoincValidationModuleSummary;
+			Assert.Equal(3, read.NumberOfCachedItems);
+			Assert.Equal(written.MessagesJournal.Data, read.MessagesJournal.Data);
+			Assert.IsType<HotContentSummary>(read.HotContentSummary);
+
+			WriteValidationSummary(new DoincValidationModuleSummary { HotContentSummary = new ArrayList { "other" } });
+			service.ReadDoincValidationModuleSummary(null);
+
+			Assert.Contains(BaseService.GetExceptions(), e => e != null && e.Exp.Contains("Type not allowed in a summary: System.Collections.ArrayList"));
+			Assert.IsNotType<ArrayList>(service.GetSummary().DoincValidationModuleSummary.HotContentSummary);
+		}
+
+		private static void WriteValidationSummary(DoincValidationModuleSummary summary)
+		{
+			using (var file = File.Create(Path.Combine(TestEnvironment.LogFolder, "Module.DoincValidationModule." + Guid.NewGuid() + ".txt")))
+			{
+				new BinaryFormatter().Serialize(file, summary);
+			}
 		}
 
 		[Fact]

@@ -1,5 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule;
 using Xunit;
 
@@ -30,6 +33,19 @@ namespace CacheNode.Tests
 			copy.Add("d");
 			Assert.Equal(new[] { "c", "b" }, journal.ToArrayDecending().Select(e => e.Substring(e.IndexOf(" : ") + 3)));
 			Assert.Equal(new[] { "c", "d" }, copy.ToArrayAscending().Select(e => e.Substring(e.IndexOf(" : ") + 3)));
+		}
+
+		[Fact]
+		public void APruningRunThatFindsTheLockTakenSkipsWithoutThrowing()
+		{
+			var logger = new FileLogger("Pruning", Path.Combine(TestEnvironment.Folder, Guid.NewGuid().ToString()), 1024);
+			var sync = typeof(FileLogger).GetField("DeleteOldLogFilesSync", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(logger);
+			var prune = typeof(FileLogger).GetMethod("DeleteOldLogs", BindingFlags.NonPublic | BindingFlags.Instance);
+
+			lock (sync)
+			{
+				Task.Run(() => prune.Invoke(logger, new object[] { null })).Wait();
+			}
 		}
 
 		[Fact]

@@ -54,6 +54,7 @@ namespace CacheNode.Tests
 			Func<string, FileInfo> file = name => new FileInfo(Path.Combine(folder, name));
 
 			Assert.True(ComparsionUtilities.CompareFiles(file("a"), file("b")));
+			File.Open(Path.Combine(folder, "a"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 			Assert.False(ComparsionUtilities.CompareFiles(file("a"), file("c")));
 			Assert.False(ComparsionUtilities.CompareFiles(file("a"), file("missing")));
 			Assert.False(ComparsionUtilities.CompareFiles(file("a"), null));

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
+using System.Reflection;
 using Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule;
 using Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1;
+using Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent;
 using Xunit;
 
 namespace CacheNode.Tests
@@ -66,6 +69,33 @@ namespace CacheNode.Tests
 		}
 
 		[Fact]
+		public void HotContentIsCountedAfreshOnEachAnalysis()
+		{
+			var manager = new HotContentManager();
+			manager.AddIncident("origin", "/content.bin", "bytes=0-1048575");
+			var analyze = typeof(HotContentManager).GetMethod("AnalyzeContent", BindingFlags.NonPublic | BindingFlags.Instance);
+			analyze.Invoke(manager, new object[] { null });
+			analyze.Invoke(manager, new object[] { null });
+
+			Assert.Equal(1, manager.Summary.NumberOfContent_Hot);
+			Assert.Equal(1, manager.Summary.NumberOfContent_Still_Hot);
+			Assert.Equal(0, manager.Summary.NumberOfContent_ChangedTo_Hot);
+		}
+
+		[Fact]
+		public void TheFileLoggerKeepsTheFileItRollsOverFrom()
+		{
+			var folder = Path.Combine(TestEnvironment.Folder, Guid.NewGuid().ToString());
+			var logger = new FileLogger("Rollover", folder, 100);
+			for (int i = 0; i < 5; i++)
+			{
+				logger.Log("line " + i);
+			}
+
+			Assert.True(Directory.GetFiles(folder).Length > 1);
+		}
+
+		[Fact]
 		public void ArrayHistogramBucketsByDivisionAndClampsOutOfRangeValues()
 		{
 			var histogram = new ArrayHistogram(1000, 100);
@@ -112,11 +142,16 @@ namespace CacheNode.Tests
 			Assert.Equal(new[] { "b", "c", "d" }, Array.ConvertAll(journal.ToArrayAscending(), Message));
 
 			var restored = new CircularJournal(3) { Data = new[] { "z", " ", "y" } };
-			Assert.Equal(new[] { "z", "y" }, Array.ConvertAll(restored.Data, Message));
+			Assert.Equal(new[] { "z", "y" }, restored.Data);
 
 			var grown = new CircularBuffer<int>(BufferOf(1, 2), 4);
 			grown.Add(3);
 			Assert.Equal(new[] { 0, 1, 2, 3 }, grown.GetArray());
+			var wrapped = BufferOf(1, 2, 3);
+			wrapped.Add(4);
+			grown = new CircularBuffer<int>(wrapped, 5);
+			grown.Add(5);
+			Assert.Equal(new[] { 0, 2, 3, 4, 5 }, grown.GetArray());
 			Assert.Throws<ArgumentOutOfRangeException>(() => new CircularBuffer<int>(0));
 		}
 

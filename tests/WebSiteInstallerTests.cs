@@ -48,15 +48,15 @@ namespace CacheNode.Tests
 		}
 
 		[Theory]
-		[InlineData("CacheNodeService CacheNodePool /srv/cachenode", true)]
-		[InlineData("CacheNodeService \" \" /srv/cachenode 8080", true)]
-		[InlineData("CacheNodeService CacheNodePool /srv/cachenode eighty", false)]
-		public void BadArgumentsArePrintedAndExitWithOne(string arguments, bool configUnchanged)
+		[InlineData("CacheNodeService CacheNodePool /srv/cachenode")]
+		[InlineData("CacheNodeService \" \" /srv/cachenode 8080")]
+		[InlineData("CacheNodeService CacheNodePool /srv/cachenode eighty")]
+		public void BadArgumentsArePrintedAndExitWithOne(string arguments)
 		{
 			new SiteInstaller().CreateSite("CacheNodeService", "CacheNodePool", "/srv/cachenode", "8080");
 			var before = File.ReadAllText(configPath);
 
-			var info = new ProcessStartInfo("mono", "\"" + typeof(SiteInstaller).Assembly.Location + "\" " + arguments)
+			var info = new ProcessStartInfo("mono", "\"" + new Uri(typeof(SiteInstaller).Assembly.CodeBase).LocalPath + "\" " + arguments)
 			{
 				UseShellExecute = false,
 				RedirectStandardOutput = true
@@ -70,10 +70,7 @@ namespace CacheNode.Tests
 				Assert.Equal(1, process.ExitCode);
 				Assert.Contains("An exception has occurred attempting to create the Cache Node Service web site", output);
 			}
-			if (configUnchanged)
-			{
-				Assert.Equal(before, File.ReadAllText(configPath));
-			}
+			Assert.Equal(before, File.ReadAllText(configPath));
 		}
 	}
 }

@@ -7,33 +7,38 @@ namespace Ms.Jalrenor.Do.Inc.WebSiteInstaller
     {
         public void CreateSite(string webSiteName, string appPoolName, string webSitePath, string port)
         {
+            // The port is parsed first, so a bad one leaves the existing site and pool in place.
+            int portNumber = int.Parse(port);
+
             // Each removal uses its own ServerManager and commits at once, so the old site and
             // pool are gone before the new ones are added.
             RemoveSite(webSiteName);
             RemoveAppPool(appPoolName);
 
-            ServerManager serverManager = new ServerManager();
-            Site webSite = serverManager.Sites.Add(webSiteName, webSitePath, int.Parse(port));
-            ApplicationPool appPool = serverManager.ApplicationPools.Add(appPoolName);
+            using (ServerManager serverManager = new ServerManager())
+            {
+                Site webSite = serverManager.Sites.Add(webSiteName, webSitePath, portNumber);
+                ApplicationPool appPool = serverManager.ApplicationPools.Add(appPoolName);
 
-            // Sites.Add creates a default binding for the port; clearing it leaves only the single
-            // wildcard http binding added next.
-            RemoveBindings(webSite);
+                // Sites.Add creates a default binding for the port; clearing it leaves only the single
+                // wildcard http binding added next.
+                RemoveBindings(webSite);
 
-            // Binding format is IP:port:host, so "*:8080:" listens on all addresses with no host
-            // name.
-            Binding portBinding = webSite.Bindings.Add(string.Format("*:{0}:", port), "http");
+                // Binding format is IP:port:host, so "*:8080:" listens on all addresses with no host
+                // name.
+                Binding portBinding = webSite.Bindings.Add(string.Format("*:{0}:", port), "http");
 
-            ApplicationPool cacheNodeAppPool = serverManager.ApplicationPools[appPoolName];
+                ApplicationPool cacheNodeAppPool = serverManager.ApplicationPools[appPoolName];
 
-            cacheNodeAppPool.StartMode = StartMode.AlwaysRunning;
-            cacheNodeAppPool.ProcessModel.IdentityType = ProcessModelIdentityType.LocalSystem;
-            // A zero idle timeout keeps the worker process from being shut down when idle.
-            cacheNodeAppPool.ProcessModel.IdleTimeout = TimeSpan.FromMinutes(0);
+                cacheNodeAppPool.StartMode = StartMode.AlwaysRunning;
+                cacheNodeAppPool.ProcessModel.IdentityType = ProcessModelIdentityType.LocalSystem;
+                // A zero idle timeout keeps the worker process from being shut down when idle.
+                cacheNodeAppPool.ProcessModel.IdleTimeout = TimeSpan.FromMinutes(0);
 
-            webSite.ApplicationDefaults.ApplicationPoolName = appPoolName;
+                webSite.ApplicationDefaults.ApplicationPoolName = appPoolName;
 
-            serverManager.CommitChanges();
+                serverManager.CommitChanges();
+            }
         }
 
         public void RemoveBindings(Site site)
@@ -46,48 +51,52 @@ namespace Ms.Jalrenor.Do.Inc.WebSiteInstaller
 
         public void RemoveAppPool(string appPoolName)
         {
-            ServerManager serverManager = new ServerManager();
-            ApplicationPool appPool = null;
-
-            foreach (ApplicationPool pool in serverManager.ApplicationPools)
+            using (ServerManager serverManager = new ServerManager())
             {
-                // Names are matched case-insensitively, and only the first match is removed.
-                if(pool.Name.ToUpperInvariant().Equals(appPoolName.ToUpperInvariant()))
+                ApplicationPool appPool = null;
+
+                foreach (ApplicationPool pool in serverManager.ApplicationPools)
                 {
-                    appPool = pool;
-                    break;
+                    // Names are matched case-insensitively, and only the first match is removed.
+                    if(pool.Name.ToUpperInvariant().Equals(appPoolName.ToUpperInvariant()))
+                    {
+                        appPool = pool;
+                        break;
+                    }
                 }
-            }
 
-            if(appPool != null)
-            {
-                serverManager.ApplicationPools.Remove(appPool);
-            }
+                if(appPool != null)
+                {
+                    serverManager.ApplicationPools.Remove(appPool);
+                }
 
-            // Commits even when nothing was found, which leaves the configuration unchanged.
-            serverManager.CommitChanges();
+                // Commits even when nothing was found, which leaves the configuration unchanged.
+                serverManager.CommitChanges();
+            }
         }
 
         public void RemoveSite(string webSiteName)
         {
-            ServerManager serverManager = new ServerManager();
-            Site webSite = null;
-
-            foreach(Site site in serverManager.Sites)
+            using (ServerManager serverManager = new ServerManager())
             {
-                if(site.Name.ToUpperInvariant().Equals(webSiteName.ToUpperInvariant()))
+                Site webSite = null;
+
+                foreach(Site site in serverManager.Sites)
                 {
-                    webSite = site;
-                    break;
+                    if(site.Name.ToUpperInvariant().Equals(webSiteName.ToUpperInvariant()))
+                    {
+                        webSite = site;
+                        break;
+                    }
                 }
-            }
 
-            if(webSite != null)
-            {
-                serverManager.Sites.Remove(webSite);
-            }
+                if(webSite != null)
+                {
+                    serverManager.Sites.Remove(webSite);
+                }
 
-            serverManager.CommitChanges();
+                serverManager.CommitChanges();
+            }
         }
     }
 }

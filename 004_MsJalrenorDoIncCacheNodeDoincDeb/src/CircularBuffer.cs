@@ -32,19 +32,22 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
         /// </summary>
         public T[] GetArray()
         {
-            // Slot after the newest, which is the oldest once the buffer has wrapped.
-            var defined2 = (this.currentElement + 1) % this.array.Length;
-
-            var defined4 = this.array.Length - defined2;
-
-            var localArray = new T[this.array.Length];
-            Array.Copy(this.array, defined2, localArray, 0, defined4);
-            // When the newest is the last slot, the first copy already took the whole array.
-            if (defined2 != 0)
+            lock (this)
             {
-                Array.Copy(this.array, 0, localArray, defined4, defined2);
+                // Slot after the newest, which is the oldest once the buffer has wrapped.
+                var defined2 = (this.currentElement + 1) % this.array.Length;
+
+                var defined4 = this.array.Length - defined2;
+
+                var localArray = new T[this.array.Length];
+                Array.Copy(this.array, defined2, localArray, 0, defined4);
+                // When the newest is the last slot, the first copy already took the whole array.
+                if (defined2 != 0)
+                {
+                    Array.Copy(this.array, 0, localArray, defined4, defined2);
+                }
+                return localArray;
             }
-            return localArray;
         }
 
         /// <summary>
@@ -57,10 +60,10 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
             {
                 // need to bigger capacity
                 this.array = new T[capacity];
-                // Slots are copied to the same indexes, so entries after the old end stay default
-                // until writes reach them.
-                this.currentElement = existingBuffer.currentElement;
-                existingBuffer.array.CopyTo(this.array, 0);
+                // Entries are copied oldest first from slot 0, so the next write lands after the
+                // newest and the empty slots are filled before any entry is overwritten.
+                this.currentElement = existingBuffer.Capacity - 1;
+                existingBuffer.GetArray().CopyTo(this.array, 0);
             }
             else
             {
@@ -81,8 +84,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
         }
 
         /// <summary>
-        /// Locks on the buffer itself, so readers that do not take the same lock can see a
-        /// half-finished write.
+        /// Locks on the buffer itself; GetArray and Clone take the same lock.
         /// </summary>
         public virtual void Add(T item)
         {
@@ -94,14 +96,18 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
         }
 
         /// <summary>
-        /// Copies the slots without the lock, so a concurrent Add may or may not show in the copy.
+        /// Copies the slots under the lock that Add takes, so a concurrent Add is wholly in the copy
+        /// or not at all.
         /// </summary>
         public CircularBuffer<T> Clone()
         {
             var clonedBuffer = new CircularBuffer<T>(this.array.Length);
 
-            clonedBuffer.currentElement = this.currentElement;
-            Array.Copy(this.array, clonedBuffer.array, this.array.Length);
+            lock (this)
+            {
+                clonedBuffer.currentElement = this.currentElement;
+                Array.Copy(this.array, clonedBuffer.array, this.array.Length);
+            }
 
             return clonedBuffer;
         }

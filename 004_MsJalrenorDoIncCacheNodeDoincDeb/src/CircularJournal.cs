@@ -45,7 +45,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
                     {
                         if (!string.IsNullOrWhiteSpace(value[i]))
                         {
-                            Add(value[i]);
+                            base.Add(value[i]);
                         }
                     }
                 }
@@ -53,8 +53,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
         }
 
         /// <summary>
-        /// Each entry, including those from the Data setter, gets a fresh timestamp, so older
-        /// stamps are not kept.
+        /// Each entry added gets a timestamp; entries set through Data keep the stamps they have.
         /// </summary>
         public override void Add(string message)
         {
@@ -78,8 +77,11 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
         {
             var clonedBuffer = new CircularJournal(this.length);
 
-            clonedBuffer.currentElement = this.currentElement;
-            Array.Copy(this.array, clonedBuffer.array, this.length);
+            lock (this)
+            {
+                clonedBuffer.currentElement = this.currentElement;
+                Array.Copy(this.array, clonedBuffer.array, this.length);
+            }
 
             return clonedBuffer;
         }

@@ -77,8 +77,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
             {
                 acquired = semaphore.Wait(5000);
 
-                // This path is fixed and ignores the LogFolderPath setting.
-                var statisticsFilePath = Path.Combine(@"c:\DOINCLogs", "InvocationCount_DoincDebugModule.txt");
+                var statisticsFilePath = Path.Combine(LogFolderPath, "InvocationCount_DoincDebugModule.txt");
 
                 int invocationCount = 0;
                 if (File.Exists(statisticsFilePath))

@@ -72,8 +72,11 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
             }
             finally
             {
-                // Runs even when TryEnter failed, in which case Monitor.Exit throws.
-                Monitor.Exit(this.DeleteOldLogFilesSync);
+                // Released only by the run that took it.
+                if (Monitor.IsEntered(this.DeleteOldLogFilesSync))
+                {
+                    Monitor.Exit(this.DeleteOldLogFilesSync);
+                }
             }
         }
 
@@ -117,13 +120,11 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
 
             this.FileWriter = new StreamWriter(this.currentFilePath);
 
+            // The file it rolled over from stays, for DeleteOldLogs to prune.
             if (oldFileWriter != null)
             {
                 oldFileWriter.Flush();
                 oldFileWriter.Close();
-                // Deletes the file it rolled over from, so after a rollover only the current file
-                // keeps this writer's lines.
-                File.Delete(oldFilePath);
             }
         }
     }

@@ -26,32 +26,36 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
 
         public T[] GetArray()
         {
-            // The slot after the newest holds the oldest entry, so copying from there yields
-            // oldest-to-newest. Example with length 5 and currentElement 1: slots 2,3,4 then 0,1.
-            int newIndex = (currentElement + 1) % array.Length;
-            int retLength = array.Length - (newIndex);
-            var retVal = new T[array.Length];
-            // Unfilled slots keep default(T), so callers must filter nulls.
-            Array.Copy( array, newIndex, retVal, 0, retLength);
-
-            if ( newIndex != 0 )
+            lock (this)
             {
-                Array.Copy( array, 0, retVal, retLength, newIndex );
-            }
+                // The slot after the newest holds the oldest entry, so copying from there yields
+                // oldest-to-newest. Example with length 5 and currentElement 1: slots 2,3,4 then 0,1.
+                int newIndex = (currentElement + 1) % array.Length;
+                int retLength = array.Length - (newIndex);
+                var retVal = new T[array.Length];
+                // Unfilled slots keep default(T), so callers must filter nulls.
+                Array.Copy( array, newIndex, retVal, 0, retLength);
 
-            return retVal;
+                if ( newIndex != 0 )
+                {
+                    Array.Copy( array, 0, retVal, retLength, newIndex );
+                }
+
+                return retVal;
+            }
         }
 
         public CircularBuffer( CircularBuffer<T> existingBuffer, int capacity )
         {
             // Contents carry over only when growing; with a null buffer or a smaller requested
-            // capacity, the new buffer starts empty.
+            // capacity, the new buffer starts empty. They are copied oldest first from slot 0, so
+            // the empty slots are filled before any entry is overwritten.
             if ( existingBuffer != null && existingBuffer.Capacity < capacity )
             {
                 array = new T[capacity];
-                currentElement = existingBuffer.currentElement;
+                currentElement = existingBuffer.Capacity - 1;
 
-                existingBuffer.array.CopyTo( array, 0 ); 
+                existingBuffer.GetArray().CopyTo( array, 0 ); 
             }
             else
             {

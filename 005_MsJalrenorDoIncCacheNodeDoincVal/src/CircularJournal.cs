@@ -31,7 +31,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
                     {
                         if ( !string.IsNullOrWhiteSpace( value[i] ) )
                         {
-                            Add( value[i] );
+                            base.Add( value[i] );
                         }
 
                     }
@@ -41,8 +41,8 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
 
        public override void Add( string message )
         {
-            // Every entry is prefixed with the Pacific time it was added, including entries
-            // restored through Data.
+            // Every entry is prefixed with the Pacific time it was added; entries restored through
+            // Data keep the prefix they have.
             base.Add( string.Format( "{0} : {1}", DoincDateTime.PstNow, message ) );
         }
 
@@ -62,9 +62,12 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
        public CircularJournal Clone()
        {
            CircularJournal cl = new CircularJournal( length );
-           cl.currentElement = currentElement;
-           // Copies references only, which is sufficient because strings are immutable.
-           Array.Copy( array, cl.array, length );
+           lock (this)
+           {
+               cl.currentElement = currentElement;
+               // Copies references only, which is sufficient because strings are immutable.
+               Array.Copy( array, cl.array, length );
+           }
            return cl;
        }
     }

@@ -122,14 +122,11 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
             // A GUID in each name keeps rolled files from colliding.
             FileWriter = new StreamWriter( currentFilePath );
 
+            // The full file stays after rollover, for DeleteOldLogs to prune.
             if ( prevWriter != null )
             {
                 prevWriter.Flush();
                 prevWriter.Close();
-
-                // The full file is deleted straight after rollover, so only the new, empty file
-                // holds recent lines.
-                File.Delete( prevFilePath );
             }
         }
     }

@@ -289,9 +289,11 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Core.v1
         private void InitPerfCounters()
         {
             // If any counter constructor throws, IsInitialized stays false and the next tick
-            // reruns this whole method.
+            // reruns this whole method, starting from an empty list.
             try
             {
+                Counters.Clear();
+
                 //calculate the number of data points we must keep between each counter
                 NumberOfWindowDataPoints = (int) (WindowTimespan.TotalMilliseconds/WindowPeriodicity.TotalMilliseconds);
 
@@ -442,8 +444,8 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Core.v1
             {
                 // This runs outside the monitor, so several skipped callbacks may increment at
                 // once; Interlocked keeps the count exact.
-                Interlocked.Increment(ref PerformanceCallbackSkipped_MonitorLocked);
-                Journal.Add(string.Format("PerformanceCallback skipped, could not obtail a lock, occurrences: {0}", PerformanceCallbackSkipped_MonitorLocked));
+                long skipped = Interlocked.Increment(ref PerformanceCallbackSkipped_MonitorLocked);
+                Journal.Add(string.Format("PerformanceCallback skipped, could not obtail a lock, occurrences: {0}", skipped));
                 return;
             }
 

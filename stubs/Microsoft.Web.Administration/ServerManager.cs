@@ -2,7 +2,7 @@
 // serves and whose host does not run here: only the members that the site installer calls. The
 // sites and application pools live in one XML file, named by the environment variable
 // SERVER_MANAGER_CONFIG, else ServerManager.xml in the working folder. A new ServerManager loads
-// it, and CommitChanges writes it back.
+// it, and CommitChanges writes it back; it holds nothing open, so Dispose has nothing to release.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,7 +11,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
 {
-	public class ServerManager
+	public class ServerManager : IDisposable
 	{
 		private readonly string path = Environment.GetEnvironmentVariable("SERVER_MANAGER_CONFIG") ?? "ServerManager.xml";
 
@@ -63,6 +63,10 @@ namespace Microsoft.Web.Administration
 					new XAttribute("startMode", pool.StartMode),
 					new XAttribute("identityType", pool.ProcessModel.IdentityType),
 					new XAttribute("idleTimeout", pool.ProcessModel.IdleTimeout)))))).Save(path);
+		}
+
+		public void Dispose()
+		{
 		}
 	}
 

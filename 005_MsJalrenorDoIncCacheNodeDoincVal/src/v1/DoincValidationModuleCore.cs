@@ -75,7 +75,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1
             {
                 acquired = semaphore.Wait(5000);
 
-                string filePath = Path.Combine(@"c:\DOINCLogs", @"InvocationCount_DoincValidationModule.txt");
+                string filePath = Path.Combine(LogFolderPath, @"InvocationCount_DoincValidationModule.txt");
                 int invocationCounter = 0;
 
                 if (File.Exists(filePath))
@@ -423,7 +423,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1
                 fn = Path.Combine(LogFolderPath, fn);
 
                 LogFile(string.Format("Writing HTTP Validation Module summary to file: {0}", fn));
-                File.WriteAllBytes(fn, stream.GetBuffer());
+                File.WriteAllBytes(fn, stream.ToArray());
 
                 string destFn = string.Format("Module.DoincValidationModule.{0}.txt", guid);
                 destFn = Path.Combine(LogFolderPath, destFn);

@@ -25,14 +25,20 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent
             }
         }
 
-        public static Range ParseRange(string rangeString, int indexOfDash)
+        /// <summary>
+        /// Null when either number does not parse, as in an open-ended or multi-part range.
+        /// </summary>
+        public static Range? ParseRange(string rangeString, int indexOfDash)
         {
             Range res = new Range();
-            //bytes - 6
-            string startString = rangeString.Substring(6, indexOfDash-6);
+            //bytes - 6, or nothing when the units are left out
+            int indexOfStart = rangeString.IndexOf('=') + 1;
+            string startString = rangeString.Substring(indexOfStart, indexOfDash-indexOfStart);
             string endString = rangeString.Substring(indexOfDash+1, rangeString.Length-indexOfDash-1);
-            long.TryParse(startString, out res.Start);
-            long.TryParse(endString, out res.End);
+            if (!long.TryParse(startString, out res.Start) || !long.TryParse(endString, out res.End))
+            {
+                return null;
+            }
             return res;
         }
     }
@@ -76,8 +82,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent
             if (elapsedMs > MinElapsedTimeForRpsCalculation) //1 min
             {
                 LastElapsed = elapsedMs;
-                LastIncidentCount = CurrentIncidentCount;
-                Interlocked.Exchange(ref CurrentIncidentCount, 0);
+                LastIncidentCount = Interlocked.Exchange(ref CurrentIncidentCount, 0);
                 Rps = LastIncidentCount / (elapsedMs / 1000.00);
                 LastRpsComputedAt = Now;
             }

@@ -65,10 +65,17 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent
                     content = new HotContentInfo();
                     content.Range = parsedRange.Value;
                     content.Key = cacheKey;
-                    ContentStatistics.TryAdd(cacheKey, content);
+                    content = ContentStatistics.GetOrAdd(cacheKey, content);
                 }
                 content.AddIncident();
-                Interlocked.Increment(ref Summary.NumberOfRequests_Equal_Megabyte);
+                if (parsedRange.Value.IsMegabyte)
+                {
+                    Interlocked.Increment(ref Summary.NumberOfRequests_Equal_Megabyte);
+                }
+                else
+                {
+                    Interlocked.Increment(ref Summary.NumberOfRequests_Not_Equal_Megabyte);
+                }
             }
 
             if (content != null)
@@ -101,7 +108,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent
                 return null;
             }
 
-            Range r = Range.ParseRange(rangeString, indexOfDash);
+            Range? r = Range.ParseRange(rangeString, indexOfDash);
             return r;
 
         }
@@ -152,6 +159,11 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent
                 long bytesUncached = 0;
                 long itemCount = 0;
                 long itemsPruned = 0;
+
+                // Each run counts the content afresh.
+                Summary.NumberOfContent_Hot = Summary.NumberOfContent_Cold = 0;
+                Summary.NumberOfContent_Still_Hot = Summary.NumberOfContent_Still_Cold = 0;
+                Summary.NumberOfContent_ChangedTo_Hot = Summary.NumberOfContent_ChangedTo_Cold = 0;
 
                 // Recompute RPS
                 foreach (var item in ContentStatistics)
@@ -209,10 +221,11 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent
 
                 Summary.NumberOfMegabytes_Hot = bytesCached / (1024 * 1024);
                 Summary.NumberOfMegabytes_Cold = bytesUncached / (1024 * 1024);
-                Summary.Percent_Megabytes_Hot = 100f * Summary.NumberOfMegabytes_Hot / (1.0f * Summary.NumberOfMegabytes_Hot + 1.0f * Summary.NumberOfMegabytes_Cold);
+                // With nothing to divide by, the percentages are 0.
+                Summary.Percent_Megabytes_Hot = (Summary.NumberOfMegabytes_Hot + Summary.NumberOfMegabytes_Cold) == 0 ? 0 : 100f * Summary.NumberOfMegabytes_Hot / (1.0f * Summary.NumberOfMegabytes_Hot + 1.0f * Summary.NumberOfMegabytes_Cold);
 
 
-                Summary.Percent_Hits_Hot = 100f * Summary.NumberOfHits_Hot / (1.0f * Summary.NumberOfHits_Hot + 1.0f * Summary.NumberOfHits_Cold);
+                Summary.Percent_Hits_Hot = (Summary.NumberOfHits_Hot + Summary.NumberOfHits_Cold) == 0 ? 0 : 100f * Summary.NumberOfHits_Hot / (1.0f * Summary.NumberOfHits_Hot + 1.0f * Summary.NumberOfHits_Cold);
 
 
             }

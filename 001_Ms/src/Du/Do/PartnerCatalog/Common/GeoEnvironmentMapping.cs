@@ -21,10 +21,10 @@ namespace Ms.Du.Do.PartnerCatalog.Common
         {
             // If parsing fails, TryParse sets env to default(EnvironmentType), which is NONE
             // because NONE is 0. Matching is case-sensitive, so "dev" gives NONE. A numeric string
-            // such as "2" parses to INT.
+            // such as "2" parses to INT; a number that names no member gives NONE.
             EnvironmentType env = EnvironmentType.NONE;
             Enum.TryParse<EnvironmentType>(s, out env);
-            return env;
+            return Enum.IsDefined(typeof(EnvironmentType), env) ? env : EnvironmentType.NONE;
         }
 
         /// <summary>

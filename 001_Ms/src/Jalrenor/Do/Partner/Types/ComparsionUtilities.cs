@@ -24,17 +24,21 @@ namespace Ms.Jalrenor.Do.Partner.Types
             }
             try
             {
-                byte[] firstHash = SHA256.Create().ComputeHash(first.OpenRead());
-                byte[] secondHash = SHA256.Create().ComputeHash(second.OpenRead());
-
-                for (int i = 0; i < firstHash.Length; i++)
+                using (SHA256 firstSha = SHA256.Create(), secondSha = SHA256.Create())
+                using (FileStream firstStream = first.OpenRead(), secondStream = second.OpenRead())
                 {
-                    if (firstHash[i] != secondHash[i])
+                    byte[] firstHash = firstSha.ComputeHash(firstStream);
+                    byte[] secondHash = secondSha.ComputeHash(secondStream);
+
+                    for (int i = 0; i < firstHash.Length; i++)
                     {
-                        return false;
+                        if (firstHash[i] != secondHash[i])
+                        {
+                            return false;
+                        }
                     }
+                    return true;
                 }
-                return true;
             }
             catch (Exception)
             {
@@ -49,15 +53,15 @@ namespace Ms.Jalrenor.Do.Partner.Types
                 return false;
             }
 
-            // Different lengths cannot hold equal content, so this returns early and skips hashing
-            // both streams.
-            if (first.Length != second.Length)
-            {
-                return false;
-            }
-
             try
             {
+                // Different lengths cannot hold equal content, so this returns early and skips
+                // hashing both streams.
+                if (first.Length != second.Length)
+                {
+                    return false;
+                }
+
                 // Both streams are rewound before hashing and read to the end, so they must be
                 // seekable. Callers find them positioned at the end afterwards.
                 first.Position = 0;

@@ -8,7 +8,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Common
 {
 	/// <summary>
 	/// Refreshes the key-value settings at once and then once a minute, and passes a copy on
-	/// whenever they differ from the last ones passed on.
+	/// whenever they differ from the last ones that were applied.
 	/// </summary>
 	public class KeyValueCacheRefresher
 	{
@@ -42,7 +42,12 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Common
 				if (!ComparsionUtilities.CompareDictionaries(LastValues, values))
 				{
 					LastValues = new Dictionary<string, string>(values);
-					Changed(new Dictionary<string, string>(values)).Wait();
+					// Values that failed to apply leave nothing to compare with, so the next
+					// refresh passes its values on again.
+					if (!Changed(new Dictionary<string, string>(values)).Result)
+					{
+						LastValues = null;
+					}
 				}
 			}
 			finally

@@ -15,7 +15,6 @@ using Ms.Jalrenor.Do.Inc.CacheNode.Common;
 using Ms.Jalrenor.Do.Inc.CacheNode.Common.Interfaces;
 using Ms.Jalrenor.Do.Inc.CacheNode.Common.Types;
 using Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule;
-using Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1;
 using Ms.Jalrenor.Do.Inc.CacheNode.Service.Handlers;
 using Ms.Jalrenor.Do.Inc.CacheNode.Core;
 using Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule;
@@ -40,6 +39,23 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 			context.Response.Headers["Expires"] = "0";
 
 			await Next.Invoke(context);
+		}
+	}
+
+	/// <summary>
+	/// Binds only the validation module's own types, which are all that its summary holds, so a
+	/// summary file cannot have any other type created.
+	/// </summary>
+	internal class DoincValidationModuleSummaryBinder : System.Runtime.Serialization.SerializationBinder
+	{
+		public override Type BindToType(string assemblyName, string typeName)
+		{
+			Type type = typeof(DoincValidationModuleSummary).Assembly.GetType(typeName);
+			if (type == null)
+			{
+				throw new System.Runtime.Serialization.SerializationException(String.Format("Type not allowed in a summary: {0}, {1}", typeName, assemblyName));
+			}
+			return type;
 		}
 	}
 
@@ -122,7 +138,8 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 
 		/// <summary>
 		/// Callback for changed key-value settings: it adds the registry identity values, then
-		/// disposes the current core and builds a new one from the same dictionary.
+		/// disposes the current core and builds a new one from the same dictionary. It returns
+		/// false when that fails.
 		/// </summary>
 		protected async Task<bool> KeyValueCacheChanged(Dictionary<string, string> newCache)
 		{
@@ -142,15 +159,20 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 
 				SimpleFactory.SetKVI(newCache);
 
-				if (CoreInstance != null)
+				// GetSummary takes the same lock, so it never sees the core half replaced.
+				lock (this)
 				{
-					// The old core is disposed before the new one is created, so no core is
-					// available between these steps.
-					CoreInstance.Dispose();
-				}
+					if (CoreInstance != null)
+					{
+						// The old core is disposed before the new one is created, so no core is
+						// available between these steps.
+						CoreInstance.Dispose();
+						CoreInstance = null;
+					}
 
-				CoreInstance = GetCacheNodeCore(newCache);
-				CoreInstance.Init(newCache, GetSummary);
+					CoreInstance = GetCacheNodeCore(newCache);
+					CoreInstance.Init(newCache, GetSummary);
+				}
 			}
 			catch (Exception exception)
 			{
@@ -161,6 +183,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 
 				BaseService.LogException(new InvalidOperationException(exceptionMsg));
 				Log(exceptionMsg);
+				return false;
 			}
 
 			Log(String.Format("Completed KeyValueCacheChanged()"));
@@ -355,11 +378,13 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 		/// </summary>
 		private void StreamLogs(string searchPattern, string description, SemaphoreSlim semaphore)
 		{
+			bool acquired = false;
 			try
 			{
 				try
 				{
-					if (semaphore.WaitAsync(1000).Result)
+					acquired = semaphore.WaitAsync(1000).Result;
+					if (acquired)
 					{
 						string[] files = Directory.GetFiles(LogFolderPath, searchPattern);
 
@@ -376,9 +401,9 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 						{
 							FileInfo file = orderedFileInfos.ElementAt(0);
 
-							// Age is measured against PstNow. For example, a file created 25 hours
-							// earlier is skipped as stale.
-							var FileAge = DoincDateTimeRefresher.PstNow - file.CreationTime;
+							// Age is measured in UTC. For example, a file created 25 hours earlier is
+							// skipped as stale.
+							var FileAge = DateTime.UtcNow - file.CreationTimeUtc;
 							if (FileAge < TimeSpan.FromDays(1))
 							{
 								FileLogger.Log(string.Format(
@@ -399,6 +424,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 									MemoryStream memoryStream = new MemoryStream(bytes);
 									System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf =
 									  new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+									bf.Binder = new DoincValidationModuleSummaryBinder();
 
 									DoincValidationModuleSummary = bf.Deserialize(memoryStream) as DoincValidationModuleSummary;
 								}
@@ -428,8 +454,10 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 			}
 			finally
 			{
-				// Released even when WaitAsync timed out and the semaphore was never acquired.
-				semaphore.Release();
+				if (acquired)
+				{
+					semaphore.Release();
+				}
 			}
 		}
 
