@@ -108,7 +108,6 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
         {
             var oldFileWriter = this.FileWriter;
             var oldFileName = this.currentFileName;
-            var oldFilePath = this.currentFilePath;
 
             if (!Directory.Exists(this.LogFolder))
             {

@@ -110,7 +110,6 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
             // Clean up previous logger state.
             StreamWriter prevWriter = FileWriter;
             string prevFileName = currentFileName;
-            string prevFilePath = currentFilePath;
 
             if ( !Directory.Exists( LogFolder ) )
             {
