@@ -178,19 +178,19 @@ namespace CacheNode.Tests
 				{ "span", "00:00:05" }, { "number", "12" }, { "bad", "twelve" }, { "empty", "" }, { "level", "forbidden" }, { "list", "1,2,3" }
 			};
 
-			Assert.Equal(TimeSpan.FromSeconds(5), DataCoercion2.ParseValue(values, "span", TimeSpan.Zero));
-			Assert.Equal(12, DataCoercion2.ParseValue(values, "number", 0));
-			Assert.Equal(7, DataCoercion2.ParseValue(values, "bad", 7));
-			Assert.Equal(7, DataCoercion2.ParseValue(values, "empty", 7));
-			Assert.Equal(7, DataCoercion2.ParseValue(values, "absent", 7));
-			Assert.Equal(HttpStatusCode.Forbidden, DataCoercion2.ParseValue(values, "level", HttpStatusCode.OK));
-			Assert.Equal(new[] { 1, 2, 3 }, DataCoercion2.ParseStringArrayRequired<int>(values, "list"));
+			Assert.Equal(TimeSpan.FromSeconds(5), DataCoercion.ParseValue(values, "span", TimeSpan.Zero));
+			Assert.Equal(12, DataCoercion.ParseValue(values, "number", 0));
+			Assert.Equal(7, DataCoercion.ParseValue(values, "bad", 7));
+			Assert.Equal(7, DataCoercion.ParseValue(values, "empty", 7));
+			Assert.Equal(7, DataCoercion.ParseValue(values, "absent", 7));
+			Assert.Equal(HttpStatusCode.Forbidden, DataCoercion.ParseValue(values, "level", HttpStatusCode.OK));
+			Assert.Equal(new[] { 1, 2, 3 }, DataCoercion.ParseStringArrayRequired<int>(values, "list"));
 
-			Assert.Equal(12, DataCoercion2.ParseValueRequired<int>(values, "number"));
-			Assert.Throws<ArgumentException>(() => DataCoercion2.ParseValueRequired<int>(values, "bad"));
-			Assert.Throws<ArgumentNullException>(() => DataCoercion2.ParseValueRequired<int>(values, "absent"));
-			Assert.Throws<ArgumentNullException>(() => DataCoercion2.ParseValue(null, "span", 0));
-			Assert.Throws<ArgumentNullException>(() => DataCoercion2.ParseValue(values, " ", 0));
+			Assert.Equal(12, DataCoercion.ParseValueRequired<int>(values, "number"));
+			Assert.Throws<ArgumentException>(() => DataCoercion.ParseValueRequired<int>(values, "bad"));
+			Assert.Throws<ArgumentNullException>(() => DataCoercion.ParseValueRequired<int>(values, "absent"));
+			Assert.Throws<ArgumentNullException>(() => DataCoercion.ParseValue(null, "span", 0));
+			Assert.Throws<ArgumentNullException>(() => DataCoercion.ParseValue(values, " ", 0));
 		}
 
 		[Fact]

@@ -32,7 +32,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
 
             // Only "v1" is recognised; any other or missing version falls back to the default
             // mapping, which is also v1.
-            switch ( DataCoercion2.ParseValue<string>( kviValues, "DoincValidationModuleCore_Core_Version", string.Empty ) )
+            switch ( DataCoercion.ParseValue<string>( kviValues, "DoincValidationModuleCore_Core_Version", string.Empty ) )
             {
                 case "v1":
                     return base.CreateInternal( typeof( v1.DoincValidationModuleCore ) );

@@ -274,8 +274,8 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Core.v1
         {
             // Each setting falls back to its default when the key is absent: a 2 minute window and
             // a 2 second period. Both values feed the data-point calculation in InitPerfCounters.
-            WindowTimespan = DataCoercion2.ParseValue(values, "DoInc_CacheNode_Perf_Collection_Window_Timespan", TimeSpan.FromMinutes(2d));
-            WindowPeriodicity = DataCoercion2.ParseValue(values, "DoInc_CacheNode_Perf_Collection_Periodicity_Timespan", TimeSpan.FromSeconds(2d));
+            WindowTimespan = DataCoercion.ParseValue(values, "DoInc_CacheNode_Perf_Collection_Window_Timespan", TimeSpan.FromMinutes(2d));
+            WindowPeriodicity = DataCoercion.ParseValue(values, "DoInc_CacheNode_Perf_Collection_Periodicity_Timespan", TimeSpan.FromSeconds(2d));
 
             // Due time 0 makes the first sample, and therefore initialization, start immediately.
             // Later ticks repeat every WindowPeriodicity. The timer is held in a property so it

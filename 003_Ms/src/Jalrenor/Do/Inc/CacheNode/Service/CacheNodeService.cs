@@ -269,7 +269,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 		private ICacheNodeCore GetCacheNodeCore(Dictionary<string, string> values)
 		{
 			Log(String.Format("GetCacheNodeCore(): Creating new core"));
-			string requestedCacheNodeVersionString = DataCoercion2.ParseValue<string>(values, "CacheNode_Core_Version", "v1");
+			string requestedCacheNodeVersionString = DataCoercion.ParseValue<string>(values, "CacheNode_Core_Version", "v1");
 			Log(String.Format("GetCacheNodeCore(): Requested core version string: {0}", requestedCacheNodeVersionString));
 
 			Type type = CacheNodeCoreFactory.Instance.GetTypeForVersion(requestedCacheNodeVersionString);

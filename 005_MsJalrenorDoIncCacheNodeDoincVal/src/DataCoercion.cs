@@ -5,7 +5,7 @@ using System.ComponentModel;
 
 namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
 {
-    public static class DataCoercion2
+    public static class DataCoercion
     {
         /// <summary>
         /// A missing key, empty value or unparsable value all yield defaultValue; only a null dict
