@@ -29,7 +29,7 @@ namespace CacheNode.Tests
 			journal.Add("a");
 			journal.Add("b");
 			journal.Add("c");
-			var copy = journal.Clone2();
+			var copy = journal.CloneJournal();
 			copy.Add("d");
 			Assert.Equal(new[] { "c", "b" }, journal.ToArrayDecending().Select(e => e.Substring(e.IndexOf(" : ") + 3)));
 			Assert.Equal(new[] { "c", "d" }, copy.ToArrayAscending().Select(e => e.Substring(e.IndexOf(" : ") + 3)));

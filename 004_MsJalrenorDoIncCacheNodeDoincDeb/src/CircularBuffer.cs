@@ -35,16 +35,16 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
             lock (this)
             {
                 // Slot after the newest, which is the oldest once the buffer has wrapped.
-                var defined2 = (this.currentElement + 1) % this.array.Length;
+                var oldestIndex = (this.currentElement + 1) % this.array.Length;
 
-                var defined4 = this.array.Length - defined2;
+                var countFromOldest = this.array.Length - oldestIndex;
 
                 var localArray = new T[this.array.Length];
-                Array.Copy(this.array, defined2, localArray, 0, defined4);
+                Array.Copy(this.array, oldestIndex, localArray, 0, countFromOldest);
                 // When the newest is the last slot, the first copy already took the whole array.
-                if (defined2 != 0)
+                if (oldestIndex != 0)
                 {
-                    Array.Copy(this.array, 0, localArray, defined4, defined2);
+                    Array.Copy(this.array, 0, localArray, countFromOldest, oldestIndex);
                 }
                 return localArray;
             }

@@ -12,7 +12,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
     public class CircularJournal : CircularBuffer<string>
     {
         /// <summary>
-        /// Kept so Clone2 can build a journal of the same size.
+        /// Kept so CloneJournal can build a journal of the same size.
         /// </summary>
         private int length;
 
@@ -73,7 +73,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
         /// <summary>
         /// Unlike the base Clone, this returns a CircularJournal so Add keeps adding timestamps.
         /// </summary>
-        public CircularJournal Clone2()
+        public CircularJournal CloneJournal()
         {
             var clonedBuffer = new CircularJournal(this.length);
 

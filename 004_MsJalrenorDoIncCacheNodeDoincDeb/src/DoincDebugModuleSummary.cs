@@ -68,7 +68,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
                 clone.History_NonZero_ContentLength_Present_ContentRange = this.History_NonZero_ContentLength_Present_ContentRange.Clone();
                 clone.History_Zero_ContentLength_Present_ContentRange = this.History_Zero_ContentLength_Present_ContentRange.Clone();
                 clone.History_Zero_ContentLength_Missing_ContentRange = this.History_Zero_ContentLength_Missing_ContentRange.Clone();
-                clone.Exceptions = this.Exceptions.Clone2();
+                clone.Exceptions = this.Exceptions.CloneJournal();
             }
             catch (Exception ex)
             {
