@@ -50,21 +50,17 @@ namespace Ms.Jalrenor.Do.Partner.Types
             hashProvider.Initialize();
 
             // Version
-            var majorVersionBytes = new byte[2];
-            majorVersionBytes = BitConverter.GetBytes(this.MajorVersion);
+            var majorVersionBytes = BitConverter.GetBytes(this.MajorVersion);
             hashProvider.TransformBlock(majorVersionBytes, 0, 2, null, 0);
-            var minorVersionBytes = new byte[2];
-            minorVersionBytes = BitConverter.GetBytes(this.MinorVersion);
+            var minorVersionBytes = BitConverter.GetBytes(this.MinorVersion);
             hashProvider.TransformBlock(minorVersionBytes, 0, 2, null, 0);
 
             // Content length
-            var contentLengthBytes = new byte[8];
-            contentLengthBytes = BitConverter.GetBytes(this.ContentLength);
+            var contentLengthBytes = BitConverter.GetBytes(this.ContentLength);
             hashProvider.TransformBlock(contentLengthBytes, 0, 8, null, 0);
 
             // Piece size
-            var pieceLengthBytes = new byte[4];
-            pieceLengthBytes = BitConverter.GetBytes(this.PieceSize);
+            var pieceLengthBytes = BitConverter.GetBytes(this.PieceSize);
             hashProvider.TransformBlock(pieceLengthBytes, 0, 4, null, 0);
 
             // Hash of pieces
