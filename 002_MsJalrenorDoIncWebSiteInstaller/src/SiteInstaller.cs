@@ -18,7 +18,7 @@ namespace Ms.Jalrenor.Do.Inc.WebSiteInstaller
             using (ServerManager serverManager = new ServerManager())
             {
                 Site webSite = serverManager.Sites.Add(webSiteName, webSitePath, portNumber);
-                ApplicationPool appPool = serverManager.ApplicationPools.Add(appPoolName);
+                serverManager.ApplicationPools.Add(appPoolName);
 
                 // Sites.Add creates a default binding for the port; clearing it leaves only the single
                 // wildcard http binding added next.
@@ -26,14 +26,14 @@ namespace Ms.Jalrenor.Do.Inc.WebSiteInstaller
 
                 // Binding format is IP:port:host, so "*:8080:" listens on all addresses with no host
                 // name.
-                Binding portBinding = webSite.Bindings.Add(string.Format("*:{0}:", port), "http");
+                webSite.Bindings.Add(string.Format("*:{0}:", port), "http");
 
                 ApplicationPool cacheNodeAppPool = serverManager.ApplicationPools[appPoolName];
 
                 cacheNodeAppPool.StartMode = StartMode.AlwaysRunning;
                 cacheNodeAppPool.ProcessModel.IdentityType = ProcessModelIdentityType.LocalSystem;
                 // A zero idle timeout keeps the worker process from being shut down when idle.
-                cacheNodeAppPool.ProcessModel.IdleTimeout = TimeSpan.FromMinutes(0);
+                cacheNodeAppPool.ProcessModel.IdleTimeout = TimeSpan.Zero;
 
                 webSite.ApplicationDefaults.ApplicationPoolName = appPoolName;
 
