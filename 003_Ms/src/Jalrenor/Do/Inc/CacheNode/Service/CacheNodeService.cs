@@ -144,7 +144,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 		protected async Task<bool> KeyValueCacheChanged(Dictionary<string, string> newCache)
 		{
 			await Task.Delay(0);
-			Log(String.Format("Started KeyValueCacheChanged()"));
+			Log("Started KeyValueCacheChanged()");
 
 			// Forcibly add these settings so they are processed by the various cache nodes
 			try
@@ -186,7 +186,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 				return false;
 			}
 
-			Log(String.Format("Completed KeyValueCacheChanged()"));
+			Log("Completed KeyValueCacheChanged()");
 			return true;
 		}
 
@@ -208,7 +208,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 		/// </summary>
 		protected async Task<Dictionary<string, string>> KeyValueRefresh()
 		{
-			Log(String.Format("Started KeyValueCacheRefresh()"));
+			Log("Started KeyValueCacheRefresh()");
 			Values = new Dictionary<string, string> { };
 
 			try
@@ -257,7 +257,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 				Log(exceptionMsg);
 			}
 
-			Log(String.Format("Completed KeyValueRefresh()"));
+			Log("Completed KeyValueRefresh()");
 
 			return Values;
 		}
@@ -268,7 +268,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service
 		/// </summary>
 		private ICacheNodeCore GetCacheNodeCore(Dictionary<string, string> values)
 		{
-			Log(String.Format("GetCacheNodeCore(): Creating new core"));
+			Log("GetCacheNodeCore(): Creating new core");
 			string requestedCacheNodeVersionString = DataCoercion.ParseValue<string>(values, "CacheNode_Core_Version", "v1");
 			Log(String.Format("GetCacheNodeCore(): Requested core version string: {0}", requestedCacheNodeVersionString));
 
