@@ -12,9 +12,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
         {
             get
             {
-                var utcNow = DateTime.UtcNow;
-                var pstNow = TimeZoneInfo.ConvertTimeFromUtc(utcNow, TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time"));
-                return pstNow;
+                return TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time"));
             }
         }
 
@@ -25,14 +23,12 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
         public static DateTime ToPstFromUtcMs(long utcMs)
         {
             var universalTime = new DateTime(utcMs * TimeSpan.TicksPerMillisecond); // convert to tick
-            var pstDateTime = TimeZoneInfo.ConvertTimeFromUtc(universalTime, TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time"));
-            return pstDateTime;
+            return TimeZoneInfo.ConvertTimeFromUtc(universalTime, TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time"));
         }
 
         public static DateTime ToPstFromUtc(DateTime utcDate)
         {
-            var pstDateTime = TimeZoneInfo.ConvertTimeFromUtc(utcDate, TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time"));
-            return pstDateTime;
+            return TimeZoneInfo.ConvertTimeFromUtc(utcDate, TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time"));
         }
 
         /// <summary>
@@ -40,8 +36,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
         /// </summary>
         public static DateTime ToUtcFromPst(DateTime pstDate)
         {
-            var utcDateTime = TimeZoneInfo.ConvertTimeToUtc(pstDate, TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time"));
-            return utcDateTime;
+            return TimeZoneInfo.ConvertTimeToUtc(pstDate, TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time"));
         }
     }
 }

@@ -63,7 +63,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
 
             Summary = new DoincDebugModuleSummary();
             if (IsDoincDebugModuleEnabled)
-                WriteSummaryTimer = new Timer(WriteSummary, null, 5000, WriteFileOutTimer);
+                WriteSummaryTimer = new Timer(WriteSummary, null, WriteFileOutTimer, WriteFileOutTimer);
         }
 
         /// <summary>
@@ -185,8 +185,6 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
                         var buffer = new byte[memoryStream.Length];
                         Array.Copy(memoryStream.GetBuffer(), buffer, memoryStream.Length);
                         File.WriteAllBytes(filePath, buffer);
-
-                        var fileInfo = new FileInfo(filePath);
 
                         var finalFilePath = string.Format("Module.DoincDebugModule.{0}.txt", guid);
                         finalFilePath = Path.Combine(LogFolderPath, finalFilePath);

@@ -107,7 +107,6 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincDebugModule
         private void SetUpLogger()
         {
             var oldFileWriter = this.FileWriter;
-            var oldFileName = this.currentFileName;
 
             if (!Directory.Exists(this.LogFolder))
             {
