@@ -80,13 +80,13 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
 
             // Goes through the experimentId overload, so a mapped type that lacks a matching
             // constructor fails here.
-            object obj = CreateInternal( type, experimentId ) as T;
+            T obj = CreateInternal( type, experimentId ) as T;
             if ( obj == null )
             {
                 throw new InvalidOperationException( string.Format( "Failed to create an object for the specified class name: {0}.", className ) );
             }
 
-            return obj as T;
+            return obj;
         }
 
         protected virtual object CreateInternal( Type type, long experimentId )

@@ -8,14 +8,10 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
         {
             get
             {
-                DateTime serverTimeUtc = DateTime.UtcNow;
-                
                 // FindSystemTimeZoneById looks the zone up in the Windows registry on every call;
                 // the result follows daylight saving despite the zone's name.
-                DateTime pstTime = TimeZoneInfo.ConvertTimeFromUtc( serverTimeUtc,
+                return TimeZoneInfo.ConvertTimeFromUtc( DateTime.UtcNow,
                     TimeZoneInfo.FindSystemTimeZoneById( "Pacific Standard Time" ) );
-
-                return pstTime;
             }
         }
 
@@ -25,25 +21,19 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
             // epoch.
             DateTime utcTime = new DateTime(utcMs * TimeSpan.TicksPerMillisecond);
             
-            DateTime pstTime = TimeZoneInfo.ConvertTimeFromUtc( utcTime,
+            return TimeZoneInfo.ConvertTimeFromUtc( utcTime,
                 TimeZoneInfo.FindSystemTimeZoneById( "Pacific Standard Time" ) );
-
-            return pstTime;
         }
 
         public static DateTime ToPstFromUtc( DateTime utcDate )
         {
-            DateTime pstTime = TimeZoneInfo.ConvertTimeFromUtc( utcDate, TimeZoneInfo.FindSystemTimeZoneById( "Pacific Standard Time" ) );
-
-            return pstTime;
+            return TimeZoneInfo.ConvertTimeFromUtc( utcDate, TimeZoneInfo.FindSystemTimeZoneById( "Pacific Standard Time" ) );
         }
 
         public static DateTime ToUtcFromPst( DateTime pstDate )
         {
             // Throws if pstDate's Kind is Utc, or Local when the local zone is not Pacific.
-            DateTime utcTime = TimeZoneInfo.ConvertTimeToUtc( pstDate, TimeZoneInfo.FindSystemTimeZoneById( "Pacific Standard Time" ) );
-
-            return utcTime;
+            return TimeZoneInfo.ConvertTimeToUtc( pstDate, TimeZoneInfo.FindSystemTimeZoneById( "Pacific Standard Time" ) );
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Specialized;
 using System.Net;
 using System.Threading;
 using System.Web;
@@ -96,8 +95,6 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
             // matching.
             string filePathUpper = HttpContext.Current.Request.FilePath.ToUpperInvariant();
             string httpMethod = HttpContext.Current.Request.HttpMethod;
-
-            NameValueCollection serverVariables = HttpContext.Current.Request.ServerVariables;
 
             HttpStatusCode? retStatus = Core.ProcessRequest( httpHost, httpHostName, scheme, queryString, filePathUpper, url, userHostAddress, rangeHeader, httpMethod );
       

@@ -71,7 +71,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
                 }
                 else
                 {
-                    Log( string.Format( "Skipping delete of log files, could not obtain lock" ) );
+                    Log( "Skipping delete of log files, could not obtain lock" );
                 }
             }
             catch ( Exception ex )
@@ -94,10 +94,9 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
                 FileWriter.WriteLine( string.Format( "{0} : {1}", DoincDateTime.PstNow, message ) );
                 FileWriter.Flush();
 
-                var temp = new FileInfo( currentFilePath );
                 // The size is read back from disk after each flush; exceeding the limit starts a
                 // new file.
-                if ( temp.Length > MaxFileLength )
+                if ( new FileInfo( currentFilePath ).Length > MaxFileLength )
                 {
                     SetUpLogger();
                 }
@@ -109,7 +108,6 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
         {
             // Clean up previous logger state.
             StreamWriter prevWriter = FileWriter;
-            string prevFileName = currentFileName;
 
             if ( !Directory.Exists( LogFolder ) )
             {

@@ -39,8 +39,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
             }
 
             var newType = interfaceTypeMapping[type];
-            var obj = Activator.CreateInstance( newType );
-            return obj;
+            return Activator.CreateInstance( newType );
              
         }
 
@@ -54,8 +53,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
 
             var newType = interfaceTypeMapping[type];
             // Requires the mapped type to have a public constructor taking a long.
-            var obj = Activator.CreateInstance( newType, experimentId );
-            return obj;
+            return Activator.CreateInstance( newType, experimentId );
              
         }
 

@@ -80,8 +80,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1
 
                 if (File.Exists(filePath))
                 {
-                    string v = File.ReadAllText(filePath);
-                    int.TryParse(v, out invocationCounter);
+                    int.TryParse(File.ReadAllText(filePath), out invocationCounter);
                     invocationCounter++;
                 }
                 else
@@ -203,7 +202,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1
 
                 bool hasExpired;
                 bool needsValidation = false;
-                TimeSpan timeToLive = new TimeSpan(0);
+                TimeSpan timeToLive = TimeSpan.Zero;
 
                 if (ValidationCache.TryGetValue(cleanUri, out cachedResult))
                 {

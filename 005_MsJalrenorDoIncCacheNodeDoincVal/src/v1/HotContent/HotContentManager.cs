@@ -108,8 +108,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent
                 return null;
             }
 
-            Range? r = Range.ParseRange(rangeString, indexOfDash);
-            return r;
+            return Range.ParseRange(rangeString, indexOfDash);
 
         }
 
@@ -168,9 +167,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent
                 // Recompute RPS
                 foreach (var item in ContentStatistics)
                 {
-                    string key = item.Key;
-                    HotContentInfo val = item.Value;
-                    val.ComputeRps();
+                    item.Value.ComputeRps();
                 }
 
                 #region Determine set of decaying Hot and New Hot and iterate
@@ -219,8 +216,8 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent
                 }
                 #endregion
 
-                Summary.NumberOfMegabytes_Hot = bytesCached / (1024 * 1024);
-                Summary.NumberOfMegabytes_Cold = bytesUncached / (1024 * 1024);
+                Summary.NumberOfMegabytes_Hot = bytesCached / Range.Megabyte;
+                Summary.NumberOfMegabytes_Cold = bytesUncached / Range.Megabyte;
                 // With nothing to divide by, the percentages are 0.
                 Summary.Percent_Megabytes_Hot = (Summary.NumberOfMegabytes_Hot + Summary.NumberOfMegabytes_Cold) == 0 ? 0 : 100f * Summary.NumberOfMegabytes_Hot / (1.0f * Summary.NumberOfMegabytes_Hot + 1.0f * Summary.NumberOfMegabytes_Cold);
 
