@@ -280,7 +280,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Core.v1
             // Due time 0 makes the first sample, and therefore initialization, start immediately.
             // Later ticks repeat every WindowPeriodicity. The timer is held in a property so it
             // stays referenced for as long as the collector lives.
-            PerformanceTimer = new Timer(PerformanceCallback, null, TimeSpan.FromMilliseconds(0), WindowPeriodicity);
+            PerformanceTimer = new Timer(PerformanceCallback, null, TimeSpan.Zero, WindowPeriodicity);
         }
 
         /// <summary>
