@@ -30,15 +30,15 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule
             {
                 // The slot after the newest holds the oldest entry, so copying from there yields
                 // oldest-to-newest. Example with length 5 and currentElement 1: slots 2,3,4 then 0,1.
-                int newIndex = (currentElement + 1) % array.Length;
-                int retLength = array.Length - (newIndex);
+                int oldestIndex = (currentElement + 1) % array.Length;
+                int retLength = array.Length - (oldestIndex);
                 var retVal = new T[array.Length];
                 // Unfilled slots keep default(T), so callers must filter nulls.
-                Array.Copy( array, newIndex, retVal, 0, retLength);
+                Array.Copy( array, oldestIndex, retVal, 0, retLength);
 
-                if ( newIndex != 0 )
+                if ( oldestIndex != 0 )
                 {
-                    Array.Copy( array, 0, retVal, retLength, newIndex );
+                    Array.Copy( array, 0, retVal, retLength, oldestIndex );
                 }
 
                 return retVal;
