@@ -11,7 +11,7 @@ namespace Ms.Du.Do.PartnerCatalog.Common
         /// Converts Environment Type to its associated URL
         /// </summary>
         /// <param name="env">EnvironmentType Enum</param>
-        public static string GetGeoUrl(EnvironmentType env) => environmentToKeyValue[env];
+        public static string GetGeoUrl(EnvironmentType env) => environmentToGeoUrl[env];
 
         /// <summary>
         /// Converts a String into an Environment Type Enum, else returns the NONE value.
@@ -31,7 +31,7 @@ namespace Ms.Du.Do.PartnerCatalog.Common
         /// NONE has no entry, so GetGeoUrl(EnvironmentType.NONE) throws KeyNotFoundException.
         /// Callers must reject NONE before asking for a URL.
         /// </summary>
-        private static Dictionary<EnvironmentType, string> environmentToKeyValue = new Dictionary<EnvironmentType, string>
+        private static Dictionary<EnvironmentType, string> environmentToGeoUrl = new Dictionary<EnvironmentType, string>
         {
             {EnvironmentType.DEV, @"https://geo201-dev.geo-service.example/geo/" },
             {EnvironmentType.INT, @"https://geo-int.geo-service.example/geo/" },
