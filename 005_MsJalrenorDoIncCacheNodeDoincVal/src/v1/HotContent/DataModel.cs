@@ -31,7 +31,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.DoincValidationModule.v1.HotContent
         public static Range? ParseRange(string rangeString, int indexOfDash)
         {
             Range res = new Range();
-            //bytes - 6, or nothing when the units are left out
+            //the start follows "bytes=", or begins at 0 when the units are left out
             int indexOfStart = rangeString.IndexOf('=') + 1;
             string startString = rangeString.Substring(indexOfStart, indexOfDash-indexOfStart);
             string endString = rangeString.Substring(indexOfDash+1, rangeString.Length-indexOfDash-1);

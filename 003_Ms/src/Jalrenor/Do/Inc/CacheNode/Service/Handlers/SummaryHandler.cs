@@ -43,7 +43,7 @@ namespace Ms.Jalrenor.Do.Inc.CacheNode.Service.Handlers
 				summary.ExceptionCount = CacheNode.Common.BaseService.ExceptionCount;
 				summary.ExceptionRatePerMinute = CacheNode.Common.BaseService.ExceptionRatePerMinute;
 				
-				// CurrentTime uses the same PST clock that StreamLogs uses to judge staleness.
+				// CurrentTime is the PST clock that the validation module stamps its verdicts with.
 				summary.CurrentTime = DoincValidationModule.v1.DoincDateTimeRefresher.PstNow;
 
 				context.Response.ContentType = "text/json";
